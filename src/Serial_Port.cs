@@ -12,6 +12,7 @@ namespace HYPLUGIN
     {
         static SerialPort _serialPort;
         static bool _continue;
+        static Thread _pollThread;
         static bool nue = true;
         static bool dontsend = false;
         static ManualResetEvent WaitToRead = new ManualResetEvent(false);
@@ -212,6 +213,9 @@ namespace HYPLUGIN
         }
         public static void close()
         {
+            // Ends the polling loop first, so it never writes to a closed port.
+            _continue = false;
+            _pollThread?.Join();
             _serialPort.Close();
         }
         public static void startt()
@@ -219,6 +223,7 @@ namespace HYPLUGIN
             Thread t = new Thread(new ThreadStart(amps));
             t.IsBackground = true;
             t.Start();
+            _pollThread = t;
            
         }
     }

@@ -97,5 +97,12 @@ namespace HYPLUGIN.Tests
             Thread.Sleep(100);
             Assert.Empty(Sent(Serial_Port.xontinue, 1100));
         }
+
+        [Fact]
+        public void Step7_CloseWhilePollingEndsPolling()
+        {
+            Serial_Port.CWsend();
+            Assert.Empty(Sent(Serial_Port.close, 1100));
+        }
     }
 }
