@@ -37,8 +37,6 @@ def answer(frame, drive):
 def main(path):
     master, slave = pty.openpty()
     tty.setraw(slave)
-    if os.path.lexists(path):
-        os.unlink(path)
     os.symlink(os.ttyname(slave), path)
     drive = {"state": 0x08, "freq": 0}
     pending = b""
