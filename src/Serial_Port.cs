@@ -11,10 +11,11 @@ namespace HYPLUGIN
     public class Serial_Port
     {
         static SerialPort _serialPort;
-        static bool _continue;
+        static volatile bool _continue;
         static Thread _pollThread;
         static bool nue = true;
-        static bool dontsend = false;
+        static volatile bool dontsend = false;
+        static byte[] pending = [];
         static ManualResetEvent WaitToRead = new ManualResetEvent(false);
         public static void Main()
         {
@@ -41,12 +42,18 @@ namespace HYPLUGIN
             // Data can still arrive while Close is running, so a closed port is skipped rather
             // than read.
             if (!_serialPort.IsOpen) return;
-            // Reads only what has arrived so far, so one reply may be handed over in pieces and
-            // then fail the length checks below.
+            // Reads what has arrived so far and keeps it until a whole reply is in: byte 2 counts
+            // the reply's data bytes, and address, function, count and CRC add five.
             int dataLength = _serialPort.BytesToRead;
             byte[] data = new byte[dataLength];
             _serialPort.Read(data, 0, dataLength);
-            ReadSerialData(data);
+            pending = [.. pending, .. data];
+            while (pending.Length >= 3 && pending.Length >= pending[2] + 5)
+            {
+                int size = pending[2] + 5;
+                ReadSerialData(pending[..size]);
+                pending = pending[size..];
+            }
         }
 
         static void ReadSerialData(byte[] respBuffer)
@@ -213,9 +220,11 @@ namespace HYPLUGIN
         }
         public static void close()
         {
-            // Ends the polling loop first, so it never writes to a closed port.
+            // Ends the polling loop first, so it never writes to a closed port; the first speed
+            // frame on the next link starts it again.
             _continue = false;
             _pollThread?.Join();
+            nue = true;
             _serialPort.Close();
         }
         public static void startt()

@@ -3,6 +3,7 @@ the path given, and prints each frame it gets as one line of hex."""
 import os
 import pty
 import sys
+import time
 import tty
 
 
@@ -47,7 +48,11 @@ def main(path):
             frame, pending = pending[:size], pending[size:]
             print(frame.hex(), flush=True)
             if crc(frame[:-2]) == frame[-2:]:
-                os.write(master, answer(frame, drive))
+                # Hands each reply on in two pieces, as a serial link may.
+                reply = answer(frame, drive)
+                os.write(master, reply[:3])
+                time.sleep(0.02)
+                os.write(master, reply[3:])
             else:
                 pending = b""
 

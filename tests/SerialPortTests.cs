@@ -102,7 +102,16 @@ namespace HYPLUGIN.Tests
         public void Step7_CloseWhilePollingEndsPolling()
         {
             Serial_Port.CWsend();
-            Assert.Empty(Sent(Serial_Port.close, 1100));
+            Serial_Port.close();
+            Assert.Empty(Sent(() => { }, 1100));
+        }
+
+        [Fact]
+        public void Step8_ReopenedLinkPollsAgain()
+        {
+            Serial_Port.Main();
+            Assert.Contains(Forward, Sent(() => Serial_Port.Freq("1F40"), 1500));
+            Serial_Port.close();
         }
     }
 }
