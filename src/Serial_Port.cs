@@ -14,7 +14,7 @@ namespace HYPLUGIN
         static volatile bool _continue;
         static Thread _pollThread;
         static bool nue = true;
-        static volatile bool dontsend = false;
+        static volatile bool polling = false;
         static byte[] pending = [];
         static ManualResetEvent WaitToRead = new ManualResetEvent(false);
         public static void Main()
@@ -78,22 +78,22 @@ namespace HYPLUGIN
             // Any 6- or 7-byte reply re-enables polling, the same way the command methods do.
             if (readBuffer.Length == 7)
             {
-                dontsend = true;
+                polling = true;
             }
             if (readBuffer.Length == 6)
             {
-                dontsend = true;
+                polling = true;
             }
         }
 
         public static void amps()
         {
             
-            // Spins without sleeping while dontsend is false, and the waits below only pause
+            // Spins without sleeping while polling is false, and the waits below only pause
             // because WaitToRead is never set.
             while (_continue)
             {
-                if (dontsend){
+                if (polling){
                     if (Saveset.AmpCB)
                     {
                         byte[] z = { 0x01, 0x04, 0x03, 0x02, 0x00, 0x00, 0x51, 0x8e };
@@ -120,7 +120,7 @@ namespace HYPLUGIN
                 _serialPort.Write(z, 0, z.Length);
                 Saveset.Fool = z;
                 Thread.Sleep(500);
-                dontsend = true;
+                polling = true;
             }
         }
         public static void CWWsend()
@@ -131,7 +131,7 @@ namespace HYPLUGIN
                 _serialPort.Write(z, 0, z.Length);
                 Saveset.Fool = z;
                 Thread.Sleep(500);
-                dontsend = true;
+                polling = true;
             }
         }
         public static void STOP()
@@ -142,7 +142,7 @@ namespace HYPLUGIN
                 _serialPort.Write(z, 0, z.Length);
                 Saveset.Fool = z;
                 Thread.Sleep(500);
-                dontsend = true;
+                polling = true;
             }
         }
         public static void Freq(string Full2)
@@ -216,7 +216,7 @@ namespace HYPLUGIN
         }
         public static void xontinue()
         {
-            dontsend = false;
+            polling = false;
         }
         public static void close()
         {
