@@ -13,7 +13,7 @@ namespace HYPLUGIN
         static SerialPort _serialPort;
         static volatile bool _continue;
         static Thread _pollThread;
-        static bool nue = true;
+        static bool firstSpeed = true;
         static volatile bool polling = false;
         static byte[] pending = [];
         static ManualResetEvent WaitToRead = new ManualResetEvent(false);
@@ -197,11 +197,11 @@ namespace HYPLUGIN
                 _serialPort.Write(Frame_bytes, 0, Frame_bytes.Length);
                 // The first speed frame also starts the polling thread; later calls do not start
                 // another.
-                if (nue)
+                if (firstSpeed)
                 {
                     startt();
                     Thread.Sleep(500);
-                    nue=false;
+                    firstSpeed = false;
                 }
             
                 }
@@ -224,7 +224,7 @@ namespace HYPLUGIN
             // frame on the next link starts it again.
             _continue = false;
             _pollThread?.Join();
-            nue = true;
+            firstSpeed = true;
             _serialPort.Close();
         }
         public static void startt()
