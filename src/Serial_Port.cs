@@ -64,10 +64,9 @@ namespace HYPLUGIN
                 // In an 8-byte reply, byte 1 selects the meaning: 4 stores byte 5 as Func, and 1
                 // marks HYset.
                 int Code = readBuffer[1];
-                int FC = readBuffer[5];
                 if (Code == 4)
                 {
-                    Saveset.Func = (int)FC;
+                    Saveset.Func = readBuffer[5];
                     
                 }
                 if (Code == 1)
