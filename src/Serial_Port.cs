@@ -33,6 +33,8 @@ namespace HYPLUGIN
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
             _serialPort.ReadTimeout = 500;
             _serialPort.WriteTimeout = 500;
+            // A reply cut short by closing the last link is not carried onto this one.
+            pending = [];
             _serialPort.Open();
 
             _continue = true;
